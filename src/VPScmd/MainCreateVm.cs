@@ -752,7 +752,11 @@ namespace VPScmd
 				{
 					try
 					{
-
+					String Log_FileDir1 = (Environment.GetEnvironmentVariable("windir") + "\\bravivel.com\\freehost\\log\\"+args[1]+".txt").Replace("\\\\", "\\");
+                    fsV = new FileStream(Log_FileDir1, FileMode.Append, FileAccess.Write, FileShare.Write);
+                    swV = new StreamWriter(fsV, System.Text.Encoding.GetEncoding("gb2312"));
+                    swV.WriteLine(System.DateTime.Now);
+					new MainAddISO3().AddISO(args[1], args[2], swV);
 						return 0;
 					}
 					catch (System.Exception e)
@@ -829,10 +833,10 @@ namespace VPScmd
 						//get target
 						System.Management.ManagementObject[] vssdObjs = new System.Management.ManagementObject[1];
 						vssdObjs[0] = virtualSystemSetting1;
-						System.UInt32[] requestedInformation2 = new uint[args.Length - 1];
+						System.UInt32[] requestedInformation2 = new uint[args.Length - 3];
 						for ( int olp = 3; olp < args.Length; olp++ )
 						{
-							requestedInformation2[olp - 1] = uint.Parse(args[olp]);
+							requestedInformation2[olp - 3] = uint.Parse(args[olp]);
 						}
 						try
 						{
