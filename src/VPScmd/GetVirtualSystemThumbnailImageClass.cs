@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.IO;
 using System.Management;
 
 namespace VPScmd
@@ -42,7 +43,10 @@ namespace VPScmd
                             image.SetPixel(x, y, Color.FromArgb((pixel >> 11) * 255 / 31, ((pixel >> 5) & 0x3F) * 255 / 63, (pixel & 0x1F) * 255 / 31));
                         }
                     }
-                    image.Save(imageFile, ImageFormat.Bmp);
+                    using (FileStream file = new FileStream(imageFile, FileMode.Create))
+                    {
+                        image.Save(file, ImageFormat.Bmp);
+                    }
                 }
                 Console.WriteLine("VPS截图已保存:" + imageFile);
             }

@@ -20,7 +20,11 @@ namespace System.Management
 
         internal static List<ManagementBaseObject> Load()
         {
-            if (!File.Exists(StateFile)) return FreshHost();
+            if (!File.Exists(StateFile))
+            {
+                // The fresh host is written at once, so that its generated names hold.
+                Save(FreshHost());
+            }
             return XDocument.Load(StateFile).Root.Elements("INSTANCE").Select(FromXml).ToList();
         }
 

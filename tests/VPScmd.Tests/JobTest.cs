@@ -83,9 +83,9 @@ namespace VPScmd.Tests
             return new ModMeM().GetWmiObjects(className, "instanceId like 'Microsoft:" + name + "%'" + (where == null ? "" : " and " + where));
         }
 
-        protected static object Setting(string vm, string className, string property)
+        protected static object Setting(string vm, string className, string property, string where = null)
         {
-            foreach (ManagementObject settings in Settings(vm, className)) return settings[property];
+            foreach (ManagementObject settings in Settings(vm, className, where)) return settings[property];
             return null;
         }
 
