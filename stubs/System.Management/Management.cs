@@ -36,9 +36,8 @@ namespace System.Management
         {
             get
             {
-                int colon = Path.IndexOf(':');
-                string ns = Path.StartsWith(@"\\") ? Path.Substring(Path.IndexOf('\\', 2) + 1) : Path;
-                return colon < 0 ? (ns.Contains("\\") ? ns : "") : ns.Substring(0, ns.IndexOf(':'));
+                string path = Path.StartsWith(@"\\") ? Path.Substring(Path.IndexOf('\\', 2) + 1) : Path;
+                return path.Contains(":") ? path.Substring(0, path.IndexOf(':')) : "";
             }
         }
         public override string ToString() { return Path; }
