@@ -85,13 +85,21 @@ namespace VPScmd.Tests
         }
 
         [Fact]
-        public void CreatedvdAndAddisoLoadTheIso()
+        public void CreatedvdAddsTheDrive()
         {
-            // createdvd vps1; addiso vps1 <iso>, twice
+            // createdvd vps1
             Create("vps1");
             new CreateDVD().AddDVDDriver("vps1");
             Assert.Contains("添加DVD成功", Printed());
             Assert.Equal(1, Count("vps1", "Microsoft Synthetic DVD Drive"));
+        }
+
+        [Fact]
+        public void AddisoLoadsTheIsoIntoTheDvdDrive()
+        {
+            // addiso vps1 <iso>, twice, after createdvd vps1
+            Create("vps1");
+            new CreateDVD().AddDVDDriver("vps1");
             string iso = Dir + "/os.iso";
             File.WriteAllText(iso, "iso");
             using (StreamWriter log = OpenLog("vps1")) new MainAddISO3().AddISO("vps1", iso, log);
