@@ -101,6 +101,7 @@ namespace System.Management
             property.Value = propertyValue;
         }
 
+        /// <summary>CIM-XML of the instance; both DTD 2.0 formats give the same text here.</summary>
         public string GetText(TextFormat format)
         {
             return Host.ToXml(this).ToString(Xml.Linq.SaveOptions.DisableFormatting);
@@ -121,7 +122,12 @@ namespace System.Management
             bound = true;
         }
 
-        internal ManagementObject(string className, bool unused) : base(className) { bound = true; path = new ManagementPath(); }
+        /// <summary>A new instance of the class, not stored, as CreateInstance gives.</summary>
+        internal ManagementObject(string className, ManagementPath path) : base(className)
+        {
+            this.path = path;
+            bound = true;
+        }
 
         public ManagementObject(string path) : this(null, new ManagementPath(path), null) { }
 
@@ -191,7 +197,7 @@ namespace System.Management
 
         public ManagementObject CreateInstance()
         {
-            return new ManagementObject(Path.Path, true);
+            return new ManagementObject(Path.Path, new ManagementPath());
         }
     }
 
