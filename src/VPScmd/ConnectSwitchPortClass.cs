@@ -16,11 +16,7 @@ namespace VPScmd
         public ManagementObject GetVMEthernetPort(string vmName, string className)
         {
             ManagementObject vm = Utility.GetTargetComputer(vmName, scope);
-            foreach (ManagementObject port in vm.GetRelated(className))
-            {
-                return port;
-            }
-            return null;
+            return Utility.First(vm.GetRelated(className));
         }
 
         /// <summary>
@@ -28,11 +24,7 @@ namespace VPScmd
         /// </summary>
         public ManagementObject GetVMLanEndPoint(ManagementObject ethernetPort)
         {
-            foreach (ManagementObject endpoint in ethernetPort.GetRelated("Msvm_VmLANEndpoint"))
-            {
-                return endpoint;
-            }
-            return null;
+            return Utility.First(ethernetPort.GetRelated("Msvm_VmLANEndpoint"));
         }
 
         public void ConnectSwitchPort(ManagementObject switchPort, ManagementObject lanEndpoint)

@@ -17,27 +17,12 @@ namespace VPScmd
             switchService = Utility.GetServiceObject(scope, "Msvm_VirtualSwitchManagementService");
         }
 
-        private static string EscapeWql(string value)
-        {
-            return value.Replace(@"\", @"\\").Replace("'", @"\'");
-        }
-
-        private ManagementObject GetFirst(string query)
-        {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
-            foreach (ManagementObject found in searcher.Get())
-            {
-                return found;
-            }
-            return null;
-        }
-
         /// <summary>
         /// The Msvm_VirtualSwitch with that ElementName, or null.
         /// </summary>
         public ManagementObject GetVirtualSwitch(string switchName)
         {
-            return GetFirst(string.Format("select * from Msvm_VirtualSwitch where ElementName = '{0}'", EscapeWql(switchName)));
+            return Utility.GetFirst(scope, string.Format("select * from Msvm_VirtualSwitch where ElementName = '{0}'", Utility.EscapeWql(switchName)));
         }
 
         /// <summary>
@@ -45,8 +30,8 @@ namespace VPScmd
         /// </summary>
         public ManagementObject GetVirtualSwitchPort(ManagementObject virtualSwitch, string switchPortName)
         {
-            return GetFirst(string.Format("select * from Msvm_SwitchPort where SystemName = '{0}' and ElementName = '{1}'",
-                EscapeWql(virtualSwitch["Name"] as string), EscapeWql(switchPortName)));
+            return Utility.GetFirst(scope, string.Format("select * from Msvm_SwitchPort where SystemName = '{0}' and ElementName = '{1}'",
+                Utility.EscapeWql(virtualSwitch["Name"] as string), Utility.EscapeWql(switchPortName)));
         }
 
         public void DeleteSwitchPort(ManagementObject switchPort)

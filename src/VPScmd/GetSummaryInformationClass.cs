@@ -40,12 +40,7 @@ namespace VPScmd
         public ManagementObject GetVirtualSystemSetting(string vmName)
         {
             ManagementObject vm = Utility.GetTargetComputer(vmName, scope);
-            ObjectQuery query = new ObjectQuery(string.Format("select * from Msvm_VirtualSystemSettingData where InstanceID = 'Microsoft:{0}'", vm["Name"]));
-            foreach (ManagementObject settings in new ManagementObjectSearcher(scope, query).Get())
-            {
-                return settings;
-            }
-            return null;
+            return Utility.GetFirst(scope, string.Format("select * from Msvm_VirtualSystemSettingData where InstanceID = 'Microsoft:{0}'", vm["Name"]));
         }
 
         public void GetSummaryInformation(ManagementObject[] virtualSystemSettings, UInt32[] requestedInformation)

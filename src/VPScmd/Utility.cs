@@ -33,13 +33,31 @@ namespace VPScmd
         /// </summary>
         public static ManagementObject GetTargetComputer(string vmName, ManagementScope scope)
         {
-            return GetFirst(scope, string.Format("select * from Msvm_ComputerSystem where ElementName = '{0}'", vmName.Replace(@"\", @"\\").Replace("'", @"\'")));
+            return GetFirst(scope, string.Format("select * from Msvm_ComputerSystem where ElementName = '{0}'", EscapeWql(vmName)));
         }
 
-        private static ManagementObject GetFirst(ManagementScope scope, string query)
+        /// <summary>
+        /// Escapes backslashes and single quotes for a WQL string literal.
+        /// </summary>
+        public static string EscapeWql(string value)
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
-            foreach (ManagementObject found in searcher.Get())
+            return value.Replace(@"\", @"\\").Replace("'", @"\'");
+        }
+
+        /// <summary>
+        /// The first object that the query finds, or null.
+        /// </summary>
+        public static ManagementObject GetFirst(ManagementScope scope, string query)
+        {
+            return First(new ManagementObjectSearcher(scope, new ObjectQuery(query)).Get());
+        }
+
+        /// <summary>
+        /// The first object of the collection, or null when it is empty.
+        /// </summary>
+        public static ManagementObject First(ManagementObjectCollection collection)
+        {
+            foreach (ManagementObject found in collection)
             {
                 return found;
             }
