@@ -23,6 +23,7 @@ namespace System.Management
         {
             List<ManagementBaseObject> all = Host.Load();
             ManagementBaseObject self = Host.Find(all, target.Path.Path);
+            if (self == null) throw new ArgumentException("Not found: " + target.Path.Path);
             ManagementBaseObject outParams = new ManagementBaseObject("__PARAMETERS");
             uint result;
             switch (method.ToLowerInvariant())

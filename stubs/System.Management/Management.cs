@@ -164,7 +164,6 @@ namespace System.Management
 
         public ManagementBaseObject InvokeMethod(string methodName, ManagementBaseObject inParameters, InvokeMethodOptions options)
         {
-            if (!bound) Get();
             return HyperV.Invoke(this, methodName, inParameters);
         }
 
