@@ -228,8 +228,14 @@ namespace VPScmd
 
             newDisk = null;
             string[] newResources;
-            // The created drive's path comes back in NewResources. The disk added next needs it as
-            // its parent, so the two adds must run in this order.
+            // The created drive's path comes back in NewResources once the add is done, after its
+            // job when one was started. The disk added next needs it as its parent, so the two adds
+            // must run in this order, and a failed first add ends the attach.
+            if ((UInt32)outParams["ReturnValue"] == Utility.OJBCREATED ? !Utility.JobCompleted(outParams, scope) : (UInt32)outParams["ReturnValue"] != Utility.OJBCOMPLETED)
+            {
+                Console.WriteLine("给VPS挂上VHD虚拟硬盘失败,代码 : {0}", outParams["ReturnValue"]);
+                return;
+            }
             newResources = (string[])outParams["NewResources"];
             newDisk = new ManagementObject(newResources[0]);
 
@@ -386,8 +392,13 @@ namespace VPScmd
 
             newDisk = null;
             string[] newResources;
-            // The new drive's path comes back here. The disk below is parented to it, so this call
-            // must come first.
+            // The new drive's path comes back here once the add is done, after its job when one was
+            // started. The disk below is parented to it, so this call must come first and succeed.
+            if ((UInt32)outParams["ReturnValue"] == Utility.OJBCREATED ? !Utility.JobCompleted(outParams, scope) : (UInt32)outParams["ReturnValue"] != Utility.OJBCOMPLETED)
+            {
+                Console.WriteLine("给VPS挂上VHD虚拟硬盘2失败,代码 : {0}", outParams["ReturnValue"]);
+                return;
+            }
             newResources = (string[])outParams["NewResources"];
             newDisk = new ManagementObject(newResources[0]);
 

@@ -36,6 +36,9 @@ namespace VPScmd
 
         SortedList CurList = new SortedList();
         SortedList ByteList = new SortedList();
+        // One send counter for each port, kept from run to run: NextValue gives a rate only from the
+        // second sample of the same counter and instance.
+        SortedList SendCounts = new SortedList();
         int sec = 5000;
         public void doperchekRun()
         {
@@ -48,18 +51,22 @@ namespace VPScmd
                 foreach (string b in CatAll.GetInstanceNames())
                 {
                     BsCount.InstanceName = b;
-                    // Add throws on a duplicate key; the lists are cleared at the end of each run,
-                    // and any throw is swallowed by the empty catch.
+                    // Add throws on a duplicate key; the lists are cleared at the end of each run
+                    // and after a failed one.
                     ByteList.Add(b, BsCount.RawValue);
                 }
                 
                 CatAll2 = new System.Diagnostics.PerformanceCounterCategory("Hyper-V Virtual Switch Port");
-                sendCount = new System.Diagnostics.PerformanceCounter("Hyper-V Virtual Switch Port", "Bytes Sent/sec");
                 foreach (string a in CatAll2.GetInstanceNames())
                 {
-                    sendCount.InstanceName = a;
-                    // NextValue on a freshly created counter can return 0 on the first read.
-                    CurList.Add(a, (long)sendCount.NextValue());
+                    if (!SendCounts.ContainsKey(a))
+                    {
+                        sendCount = new System.Diagnostics.PerformanceCounter("Hyper-V Virtual Switch Port", "Bytes Sent/sec");
+                        sendCount.InstanceName = a;
+                        SendCounts.Add(a, sendCount);
+                    }
+                    // NextValue on a freshly created counter returns 0 on the first read.
+                    CurList.Add(a, (long)((System.Diagnostics.PerformanceCounter)SendCounts[a]).NextValue());
                 }
 
                 SortedList CurListOLD2 = new SortedList();
@@ -71,9 +78,11 @@ namespace VPScmd
                 {
                     //先把这次的字节数保存到CurListOLD2和ByteListOLD2
                     CurListOLD2.Add(CurList.GetKey(i), CurList.GetByIndex(i));
-                    // Pairs keys by index, which assumes both lists hold the same instance names;
-                    // both are SortedLists of the same instance set, so indexes line up when no
-                    // port appears between the two queries.
+                }
+                // ByteList is copied on its own, because a port can appear or go between the two
+                // instance queries.
+                for (int i = 0; i < ByteList.Count; i++)
+                {
                     ByteListOLD2.Add(ByteList.GetKey(i), ByteList.GetByIndex(i));  
                 }
 
@@ -110,10 +119,11 @@ namespace VPScmd
                                 long obs = (long)ByteListOLD.GetByIndex(ByteListOLD.IndexOfKey(CurList.GetKey(maxint)));
                                 //得到发送的增量(注意,现实中有可能会得到负数!)
                                 bps = nbs - obs;
-                                // Dividing by sec, a millisecond value, gives bytes per
-                                // millisecond, e.g. raw totals 5,000,000 then 5,500,000 give
-                                // 500,000 / 5000 = 100. A counter reset can make this negative.
-                                bps /= sec;
+                                // sec is in milliseconds, so the increase times 1000 / sec gives
+                                // bytes per second, e.g. raw totals 5,000,000 then 5,500,000 give
+                                // 500,000 * 1000 / 5000 = 100,000. A counter reset can make this
+                                // negative.
+                                bps = bps * 1000 / sec;
 
                             }
                             getperchek += CurList.GetKey(maxint) + "," + CurList.GetByIndex(maxint) + "," + bps + "," + ByteList.GetByIndex(ByteList.IndexOfKey(CurList.GetKey(maxint))) + "\r\n";
@@ -142,7 +152,12 @@ namespace VPScmd
                 ByteList.Clear();
 
             }
-            catch { }
+            catch (Exception e)
+            {
+                Console.WriteLine("操作失败" + e.ToString());
+                CurList.Clear();
+                ByteList.Clear();
+            }
            
 
         }

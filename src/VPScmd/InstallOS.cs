@@ -78,7 +78,7 @@ namespace VPScmd
                 }
             }
 
-            // With gobau false the run ends after the stop step and reports true, without building
+            // With gobau false the run ends after the stop step and reports false, without building
             // the image or copying the disk.
             if (gobau == false)
             {
@@ -87,7 +87,7 @@ namespace VPScmd
                 swV.WriteLine("<!--命令完成-->");
                 swV.Close();
                 fsV.Close();
-                return true;
+                return false;
             }
 
 
@@ -95,6 +95,9 @@ namespace VPScmd
             //制作ISO
             if(makeiso(vpsname,IP,IPmask,IPgateway,IPdns1,IPdns2,swV,adminipass,portstart,portend,IP2,IPmask2,IPgateway2,IP2dns1,IP2dns2) == false)
             {
+                swV.WriteLine("<!--命令完成-->");
+                swV.Close();
+                fsV.Close();
                 return false;
             }
 
@@ -105,8 +108,8 @@ namespace VPScmd
                     Console.WriteLine("正在复制VHD文件,可能需要20分钟,请稍等...");
                     swV.WriteLine("正在复制VHD文件,可能需要20分钟,请稍等...");
                     swV.Flush();
-                    // Overwrites the target disk with the base disk; a copy failure is only logged
-                    // and the run goes on to start the server.
+                    // Overwrites the target disk with the base disk; a copy failure ends the run
+                    // before the server is started.
                     System.IO.File.Copy(oridir, todir, true);
                     Console.WriteLine("复制文件" + oridir + "到" + todir + "成功");
                     swV.WriteLine("复制文件" + oridir + "到" + todir + "成功");
@@ -116,6 +119,10 @@ namespace VPScmd
                 {
                     Console.WriteLine("复制文件" + oridir + "到" + todir + "出错" + exception.ToString());
                     swV.WriteLine("复制文件" + oridir + "到" + todir + "出错" + exception.ToString());
+                    swV.WriteLine("<!--命令完成-->");
+                    swV.Close();
+                    fsV.Close();
+                    return false;
                 }
             }
 
@@ -152,9 +159,7 @@ namespace VPScmd
             swV.Flush();
             swV.Close();
             fsV.Close();
-            // The normal path also returns false; callers cannot tell success from failure by this
-            // value alone.
-            return false;
+            return true;
         }
 
 
@@ -254,12 +259,15 @@ namespace VPScmd
                 swV.WriteLine("<!--命令完成-->");
                 swV.Close();
                 fsV.Close();
-                return true;
+                return false;
             }
 
             //制作ISO
             if (makeiso2(vpsname, IP, IPmask, IPgateway, IPdns1, IPdns2, swV, adminipass, portstart, portend, IP2, IPmask2, IPgateway2, IP2dns1, IP2dns2) == false)
             {
+                swV.WriteLine("<!--命令完成-->");
+                swV.Close();
+                fsV.Close();
                 return false;
             }
 
@@ -288,7 +296,7 @@ namespace VPScmd
             swV.Flush();
             swV.Close();
             fsV.Close();
-            return false;
+            return true;
         }
 
 

@@ -273,7 +273,8 @@ namespace VPScmd
 							StreamWriter sw = new StreamWriter(fs, System.Text.Encoding.GetEncoding("GB2312"));
 							sw.Write(stroutput);
 							sw.Flush();
-							leefscret.Close();
+							sw.Close();
+							fs.Close();
 						}
 						catch (System.Exception e)
 						{
@@ -386,7 +387,7 @@ namespace VPScmd
 				}
 				if( args[0] == "installos" )
 				{
-					if(args.Length <10)
+					if(args.Length <20)
 					{
 						System.Console.WriteLine("参数无效G");
 						return 0;
@@ -404,7 +405,7 @@ namespace VPScmd
 				}
 				if( args[0] == "setippass" )
 				{
-					if(args.Length <10)
+					if(args.Length <20)
 					{
 						System.Console.WriteLine("参数无效GH");
 						return 0;
@@ -422,7 +423,7 @@ namespace VPScmd
 				}
 				if ( args[0] == "makevps" )
 				{
-					if(args.Length <6)
+					if(args.Length <9)
 					{
 						System.Console.WriteLine("参数无效H");
 						return 0;
@@ -456,7 +457,7 @@ namespace VPScmd
 				}
 				if( args[0] == "backvhd" )
 				{
-					if(args.Length <3)
+					if(args.Length <4)
 					{
 						System.Console.WriteLine("参数无效I");
 						return 0;
@@ -474,7 +475,7 @@ namespace VPScmd
 				}
 				if( args[0] == "backvhdonlyc" )
 				{
-					if(args.Length <3)
+					if(args.Length <4)
 					{
 						System.Console.WriteLine("参数无效I");
 						return 0;
@@ -493,7 +494,7 @@ namespace VPScmd
 				
 				if( args[0] == "backvhd8" )
 				{
-					if(args.Length <3)
+					if(args.Length <4)
 					{
 						System.Console.WriteLine("参数无效I");
 						return 0;
@@ -512,7 +513,7 @@ namespace VPScmd
 				
 				if( args[0] == "backvhd8onlyc" )
 				{
-					if(args.Length <3)
+					if(args.Length <4)
 					{
 						System.Console.WriteLine("参数无效I");
 						return 0;
@@ -574,7 +575,7 @@ namespace VPScmd
 				}
 				if ( args[0] == "modi" )
 				{
-					if(args.Length <3)
+					if(args.Length <9)
 					{
 						System.Console.WriteLine("参数无效N");
 						return 0;
@@ -757,6 +758,8 @@ namespace VPScmd
                     swV = new StreamWriter(fsV, System.Text.Encoding.GetEncoding("gb2312"));
                     swV.WriteLine(System.DateTime.Now);
 					new MainAddISO3().AddISO(args[1], args[2], swV);
+					swV.Close();
+					fsV.Close();
 						return 0;
 					}
 					catch (System.Exception e)
@@ -843,7 +846,10 @@ namespace VPScmd
 							//get summary info
 							oper2.GetSummaryInformation(vssdObjs, requestedInformation2);
 						}
-						catch{}
+						catch (System.Exception e)
+						{
+							System.Console.WriteLine("显示VPS参数操作失败" + e.ToString());
+						}
 						oper2.Close();
 						virtualSystemSetting1.Dispose();
 					}
@@ -876,7 +882,10 @@ namespace VPScmd
 					AddVirtualSystemReourcesClass step1 = new AddVirtualSystemReourcesClass();
 					//add resource
 					System.Management.ManagementObject synNic = step1.AddVirtualSystemReources(args[1], args[2], v_mac);
-					System.Console.WriteLine("Synthetic Ethernet card was added with {0} as its MAC address.", synNic["address"]);
+					if ( synNic != null )
+					{
+						System.Console.WriteLine("Synthetic Ethernet card was added with {0} as its MAC address.", synNic["address"]);
+					}
 					step1.Close();
 					return 0;
 				}
@@ -909,6 +918,8 @@ namespace VPScmd
 					MainCreateVm vm = new MainCreateVm();
 					vm.RequestStateChange(args[1], args[2],swV);
 					}
+					swV.Close();
+					fsV.Close();
 					}catch(Exception e){
 					System.Console.WriteLine("操作失败" + e.ToString());
 					}

@@ -44,7 +44,7 @@ namespace VPScmd
                 }
             });
             Step("建立虚拟硬盘", () => CreateDynamicVHD.CreateDynamicVirtualHardDisk(vhdpath, 10));
-            Step("建立虚拟硬盘2", () => CreateDynamicVHD.CreateDynamicVirtualHardDisk(vhdpath2, ulong.Parse(MAXspace) - 10));
+            Step("建立虚拟硬盘2", () => CreateDynamicVHD.CreateDynamicVirtualHardDisk(vhdpath2, checked(ulong.Parse(MAXspace) - 10)));
             Step("挂上虚拟硬盘", () =>
             {
                 AttachVHD attach = new AttachVHD();

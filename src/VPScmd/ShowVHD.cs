@@ -79,7 +79,10 @@ namespace VPScmd
             }
 
             inParams.Dispose();
-            outParams.Dispose();
+            if (outParams != null)
+            {
+                outParams.Dispose();
+            }
             imageManagementService.Dispose();
         }
 

@@ -63,8 +63,14 @@ namespace VPScmd
 
 
             // The port must exist before the adapter so that its path can go into Connection. The
-            // VM name is used as both the port name and its friendly name.
+            // VM name is used as both the port name and its friendly name. Without a port, no
+            // adapter is added.
             ManagementObject switchPort = CreateSwitchPort("NULL", vmName, vmName);
+            if (switchPort == null)
+            {
+                System.Console.WriteLine("添加网卡资源失败");
+                return null;
+            }
 
             string[] switchPortRAsdString = new string[1];
             // Connection takes an array of object paths, and here it holds exactly one: the port's
@@ -219,10 +225,10 @@ namespace VPScmd
 
                  swV.WriteLine(DateTime.Now);
             string output = new MainCreateVm().listVm(false);
-            // Only the listing is lowercased, so vpsname must already be lower case to match.
+            // The listing and the name are both compared in lower case.
             output = output.ToLower();
             //判断VPS是否存在
-            if (output.IndexOf("名称: " + vpsname + " 状态") <1)
+            if (output.IndexOf("名称: " + vpsname.ToLower() + " 状态") <1)
             {
                 Console.WriteLine("不存在的VPS,程序退出.");
 
@@ -237,7 +243,7 @@ namespace VPScmd
                 return false;
             }
             //判断VPS状态
-            if (output.IndexOf("名称: " + vpsname + " 状态: 已停止")<1)
+            if (output.IndexOf("名称: " + vpsname.ToLower() + " 状态: 已停止")<1)
             {
 
                 Console.WriteLine("原来的VPS没有处于停止状态,现在强行停止...");
@@ -312,10 +318,9 @@ namespace VPScmd
                         // Replace changes every ".vhd" occurrence in the path.
                         string textfile2 = vhdpath.Replace(".vhd", "-2.vhd");
                        
-                        // Ten GB is taken off the requested size, so "50" gives 40. ulong
-                        // arithmetic is unchecked here, so values below 10 wrap around instead of
-                        // throwing.
-                        ulong MAXspace2= ulong.Parse(MAXspace)-10;
+                        // Ten GB is taken off the requested size, so "50" gives 40. A value below
+                        // 10 throws instead of wrapping around.
+                        ulong MAXspace2= checked(ulong.Parse(MAXspace)-10);
                         
                         new makebig().ExpandVirtualHardDisk(textfile2, MAXspace2);
                     }
@@ -364,8 +369,7 @@ namespace VPScmd
 
             fsV.Close();
 
-            // Every path returns false, so the result does not tell success from failure.
-            return false;
+            return true;
         }
 
 
@@ -398,7 +402,7 @@ namespace VPScmd
        // Invoke the method on the object
        ManagementBaseObject result = service.InvokeMethod("ExpandVirtualHardDisk", inParms, null);
 
-       // Only the job path prints a result; a 0 or error return prints nothing.
+       // The job path prints its result, and an error return prints the failure; 0 prints nothing.
        if ((UInt32)result["ReturnValue"] == 4096)
        {
            /*
@@ -416,6 +420,10 @@ namespace VPScmd
                Console.WriteLine("扩展失败 {0}", inParms["Path"]);
                
            }
+       }
+       else if ((UInt32)result["ReturnValue"] != 0)
+       {
+           Console.WriteLine("扩展失败 {0}", inParms["Path"]);
        }
 
        //Dispose the resources

@@ -32,10 +32,9 @@ namespace VPScmd
             string buf = new MainCreateVm().listVm(false);
             buf = buf.ToLower();
             // IndexOf must return at least 1, so a match at position 0 counts as missing; the
-            // listing is expected to have text before the first "名称: " entry. The listing is
-            // lower-cased but vpsname is not, so a name with capital letters never matches and the
-            // server is treated as nonexistent.
-            if (buf.IndexOf("名称: " + vpsname + " 状态") < 1)
+            // listing is expected to have text before the first "名称: " entry. The listing and the
+            // name are both compared in lower case.
+            if (buf.IndexOf("名称: " + vpsname.ToLower() + " 状态") < 1)
             {
                 Console.WriteLine("不存在的VPS,程序退出.");
                 swV.WriteLine("不存在的VPS,程序退出.");
@@ -48,7 +47,7 @@ namespace VPScmd
             // The stopped check is a plain substring match on the same listing, so any state text
             // other than "已停止" right after the name leads to a forced turnoff rather than a
             // graceful shutdown.
-            if (buf.IndexOf("名称: " + vpsname + " 状态: 已停止") < 1)
+            if (buf.IndexOf("名称: " + vpsname.ToLower() + " 状态: 已停止") < 1)
             {
                 Console.WriteLine("原来的VPS没有处于停止状态,现在强行停止...");
                 swV.WriteLine("原来的VPS没有处于停止状态,现在强行停止...");
@@ -131,9 +130,7 @@ namespace VPScmd
             swV.Flush();
             swV.Close();
             fsV.Close();
-            // Every path returns false, including a complete success, so callers cannot use the
-            // return value to tell success from failure.
-            return false;
+            return true;
         }
 
         /// <summary>
@@ -152,7 +149,7 @@ namespace VPScmd
 
             string buf = new MainCreateVm().listVm(false);
             buf = buf.ToLower();
-            if (buf.IndexOf("名称: " + vpsname + " 状态") < 1)
+            if (buf.IndexOf("名称: " + vpsname.ToLower() + " 状态") < 1)
             {
                 Console.WriteLine("不存在的VPS,程序退出.");
                 swV.WriteLine("不存在的VPS,程序退出.");
@@ -163,7 +160,7 @@ namespace VPScmd
                 return false;
             }
             // Here a server that is not stopped is only logged and left running.
-            if (buf.IndexOf("名称: " + vpsname + " 状态: 已停止") < 1)
+            if (buf.IndexOf("名称: " + vpsname.ToLower() + " 状态: 已停止") < 1)
             {
                 Console.WriteLine("原来的VPS没有处于停止状态,操作系统是windows server 8不需要停止VPS");
                 swV.WriteLine("原来的VPS没有处于停止状态,操作系统是windows server 8不需要停止VPS");
@@ -206,7 +203,7 @@ namespace VPScmd
             swV.Flush();
             swV.Close();
             fsV.Close();
-            return false;
+            return true;
         }
 
 
@@ -226,7 +223,7 @@ namespace VPScmd
 
             string buf = new MainCreateVm().listVm(false);
             buf = buf.ToLower();
-            if (buf.IndexOf("名称: " + vpsname + " 状态") < 1)
+            if (buf.IndexOf("名称: " + vpsname.ToLower() + " 状态") < 1)
             {
                 Console.WriteLine("不存在的VPS,程序退出.");
                 swV.WriteLine("不存在的VPS,程序退出.");
@@ -236,7 +233,7 @@ namespace VPScmd
                 fsV.Close();
                 return false;
             }
-            if (buf.IndexOf("名称: " + vpsname + " 状态: 已停止") < 1)
+            if (buf.IndexOf("名称: " + vpsname.ToLower() + " 状态: 已停止") < 1)
             {
                 Console.WriteLine("原来的VPS没有处于停止状态,现在强行停止...");
                 swV.WriteLine("原来的VPS没有处于停止状态,现在强行停止...");
@@ -290,7 +287,7 @@ namespace VPScmd
             swV.Flush();
             swV.Close();
             fsV.Close();
-            return false;
+            return true;
         }
 
         /// <summary>
@@ -309,7 +306,7 @@ namespace VPScmd
 
             string buf = new MainCreateVm().listVm(false);
             buf = buf.ToLower();
-            if (buf.IndexOf("名称: " + vpsname + " 状态") < 1)
+            if (buf.IndexOf("名称: " + vpsname.ToLower() + " 状态") < 1)
             {
                 Console.WriteLine("不存在的VPS,程序退出.");
                 swV.WriteLine("不存在的VPS,程序退出.");
@@ -319,7 +316,7 @@ namespace VPScmd
                 fsV.Close();
                 return false;
             }
-            if (buf.IndexOf("名称: " + vpsname + " 状态: 已停止") < 1)
+            if (buf.IndexOf("名称: " + vpsname.ToLower() + " 状态: 已停止") < 1)
             {
                 Console.WriteLine("原来的VPS没有处于停止状态,操作系统是windows server 8不需要停止VPS");
                 swV.WriteLine("原来的VPS没有处于停止状态,操作系统是windows server 8不需要停止VPS");
@@ -346,7 +343,7 @@ namespace VPScmd
             swV.Flush();
             swV.Close();
             fsV.Close();
-            return false;
+            return true;
         }
     }
 }

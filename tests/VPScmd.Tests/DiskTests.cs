@@ -108,6 +108,11 @@ namespace VPScmd.Tests
             Assert.Equal(File.ReadAllBytes(from), File.ReadAllBytes(Dir + "/b4.vhd"));
             Assert.False(File.Exists(Dir + "/b4-2.vhd"));
             Assert.Contains("<!--备份VHD-->", Log("vps1", "7i24.com"));
+
+            // A name in capitals is found in the listing too.
+            Create("Vps2");
+            new backvhd().backvhd8onlyc("Vps2", from, Dir + "/b5.vhd");
+            Assert.True(File.Exists(Dir + "/b5.vhd"));
         }
     }
 }

@@ -44,6 +44,12 @@ namespace VPScmd.Tests
             Assert.EndsWith("ip.iso", loaded[0]);
             Assert.Equal(File.ReadAllBytes(from), File.ReadAllBytes(Dir + "/vps1.vhd"));
             Assert.Equal("名称: vps1 状态: 正常运行中", Listed("vps1"));
+
+            // A base disk that cannot be copied ends the run with the VPS stopped.
+            Assert.False(Install(Dir + "/none.vhd", true));
+            Assert.Contains("出错", Printed());
+            Assert.Equal("名称: vps1 状态: 已停止", Listed("vps1"));
+            Assert.EndsWith("<!--命令完成-->", Log("vps1").TrimEnd());
         }
 
         [Fact]
@@ -51,7 +57,7 @@ namespace VPScmd.Tests
         {
             string from = PrepareVps();
             Action("vps1", "start");
-            Assert.True(Install(from, false));
+            Assert.False(Install(from, false));
             Assert.Contains("预装操作失败!", Printed());
             Assert.Equal("名称: vps1 状态: 已停止", Listed("vps1"));
             Assert.False(Directory.Exists(LogDir + "/vps1"));

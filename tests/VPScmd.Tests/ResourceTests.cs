@@ -123,6 +123,10 @@ namespace VPScmd.Tests
             Assert.Matches("^00155D[0-9A-F]{6}$", (string)nic["Address"]);
             Assert.Contains("添加高性能网卡成功", Printed());
             Assert.Equal("nic2", Setting("vps2", "Msvm_SyntheticEthernetPortSettingData", "ElementName"));
+            // The port named after vps1 exists already, so no second NIC is added.
+            Assert.Null(new AddVirtualSystemReourcesClass().AddVirtualSystemReources("vps1", "nic3", null));
+            Assert.Contains("添加网卡资源失败", Printed());
+            Assert.Equal(1, Settings("vps1", "Msvm_SyntheticEthernetPortSettingData").Count);
         }
 
         [Fact]
