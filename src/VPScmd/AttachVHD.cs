@@ -231,7 +231,7 @@ namespace VPScmd
             // The created drive's path comes back in NewResources once the add is done, after its
             // job when one was started. The disk added next needs it as its parent, so the two adds
             // must run in this order, and a failed first add ends the attach.
-            if ((UInt32)outParams["ReturnValue"] == Utility.OJBCREATED ? !Utility.JobCompleted(outParams, scope) : (UInt32)outParams["ReturnValue"] != Utility.OJBCOMPLETED)
+            if ((UInt32)outParams["ReturnValue"] == Utility.JOBCREATED ? !Utility.JobCompleted(outParams, scope) : (UInt32)outParams["ReturnValue"] != Utility.JOBCOMPLETED)
             {
                 Console.WriteLine("给VPS挂上VHD虚拟硬盘失败,代码 : {0}", outParams["ReturnValue"]);
                 return;
@@ -292,7 +292,7 @@ namespace VPScmd
             // A job result waits on Utility.JobCompleted, and an immediate completion prints
             // success. Any other code is printed without throwing. When the job fails, the printed
             // code is the one returned by the call that started the job.
-            if ((UInt32)outParams["ReturnValue"] == Utility.OJBCREATED)
+            if ((UInt32)outParams["ReturnValue"] == Utility.JOBCREATED)
             {
                 if (Utility.JobCompleted(outParams, scope))
                 {
@@ -304,7 +304,7 @@ namespace VPScmd
                 }
 
             }
-            else if ((UInt32)outParams["ReturnValue"] == Utility.OJBCOMPLETED)
+            else if ((UInt32)outParams["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 Console.WriteLine("给VPS挂上VHD虚拟硬盘成功");
             }
@@ -394,7 +394,7 @@ namespace VPScmd
             string[] newResources;
             // The new drive's path comes back here once the add is done, after its job when one was
             // started. The disk below is parented to it, so this call must come first and succeed.
-            if ((UInt32)outParams["ReturnValue"] == Utility.OJBCREATED ? !Utility.JobCompleted(outParams, scope) : (UInt32)outParams["ReturnValue"] != Utility.OJBCOMPLETED)
+            if ((UInt32)outParams["ReturnValue"] == Utility.JOBCREATED ? !Utility.JobCompleted(outParams, scope) : (UInt32)outParams["ReturnValue"] != Utility.JOBCOMPLETED)
             {
                 Console.WriteLine("给VPS挂上VHD虚拟硬盘2失败,代码 : {0}", outParams["ReturnValue"]);
                 return;
@@ -449,7 +449,7 @@ namespace VPScmd
 
             // A job result waits on Utility.JobCompleted, and an immediate completion prints
             // success. Any other code is printed, and nothing is thrown.
-            if ((UInt32)outParams["ReturnValue"] == Utility.OJBCREATED)
+            if ((UInt32)outParams["ReturnValue"] == Utility.JOBCREATED)
             {
                 if (Utility.JobCompleted(outParams, scope))
                 {
@@ -461,7 +461,7 @@ namespace VPScmd
                 }
 
             }
-            else if ((UInt32)outParams["ReturnValue"] == Utility.OJBCOMPLETED)
+            else if ((UInt32)outParams["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 Console.WriteLine("给VPS挂上VHD虚拟硬盘2成功");
             }

@@ -33,7 +33,7 @@ namespace VPScmd
             inParams["SwitchPort"] = switchPort.Path.Path;
             inParams["LANEndpoint"] = lanEndpoint.Path.Path;
             ManagementBaseObject result = switchService.InvokeMethod("ConnectSwitchPort", inParams, null);
-            if ((UInt32)result["ReturnValue"] == Utility.OJBCOMPLETED)
+            if ((UInt32)result["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 Console.WriteLine("连接虚拟交换端口成功");
             }

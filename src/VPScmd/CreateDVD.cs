@@ -225,7 +225,7 @@ namespace VPScmd
             ManagementBaseObject outParams = service.InvokeMethod("AddVirtualSystemResources", inParams, null);
             // 4096 means an asynchronous job was started; its outcome is reported by
             // Utility.JobCompleted.
-            if ((UInt32)outParams["ReturnValue"] == 4096)
+            if ((UInt32)outParams["ReturnValue"] == Utility.JOBCREATED)
             {
                 if (Utility.JobCompleted(outParams, scope))
                 {
@@ -236,7 +236,7 @@ namespace VPScmd
                     Console.WriteLine("添加DVD失败");
                 }
             }
-            else if ((UInt32)outParams["ReturnValue"] == 0)
+            else if ((UInt32)outParams["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 // 0 means the resource was added without a job.
                 Console.WriteLine("添加DVD成功");

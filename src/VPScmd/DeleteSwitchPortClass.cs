@@ -39,7 +39,7 @@ namespace VPScmd
             ManagementBaseObject inParams = switchService.GetMethodParameters("DeleteSwitchPort");
             inParams["SwitchPort"] = switchPort.Path.Path;
             ManagementBaseObject result = switchService.InvokeMethod("DeleteSwitchPort", inParams, null);
-            if ((UInt32)result["ReturnValue"] == Utility.OJBCOMPLETED)
+            if ((UInt32)result["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 Console.WriteLine("删除虚拟交换端口成功");
             }

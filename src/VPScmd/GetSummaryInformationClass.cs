@@ -55,7 +55,7 @@ namespace VPScmd
             inParams["RequestedInformation"] = requestedInformation;
 
             ManagementBaseObject outParams = virtualSystemService.InvokeMethod("GetSummaryInformation", inParams, null);
-            if ((UInt32)outParams["ReturnValue"] == Utility.OJBCOMPLETED)
+            if ((UInt32)outParams["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 foreach (ManagementBaseObject summary in (ManagementBaseObject[])outParams["SummaryInformation"])
                 {

@@ -27,7 +27,7 @@ namespace VPScmd
             inParams["WidthPixels"] = Width;
             inParams["HeightPixels"] = Height;
             ManagementBaseObject outParams = virtualSystemService.InvokeMethod("GetVirtualSystemThumbnailImage", inParams, null);
-            if ((UInt32)outParams["ReturnValue"] == Utility.OJBCOMPLETED)
+            if ((UInt32)outParams["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 byte[] imageData = (byte[])outParams["ImageData"];
                 string imageFile = (Environment.GetEnvironmentVariable("windir") + "\\bravivel.com\\freehost\\log\\" + vmName + ".bmp").Replace("\\\\", "\\");

@@ -235,7 +235,7 @@ namespace VPScmd
                     uint ret = (uint)outParams["ReturnValue"];
                     // A nonzero result is logged but the run continues; the call only starts the
                     // shutdown, it does not wait for it.
-                    if (ret != 0)
+                    if (ret != Utility.JOBCOMPLETED)
                     {
                         Console.WriteLine("SHUTDOWN Failed");
                         swV.WriteLine("强行停止(SHUTDOWN Failed)操作失败,程序退出");

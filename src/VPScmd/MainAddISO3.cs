@@ -63,7 +63,7 @@ namespace VPScmd
             ManagementBaseObject outParams = virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParamsAdd, null);
             // 4096 means the change runs as an asynchronous job that must be polled. 0 means it
             // finished during the call.
-            if ((UInt32)outParams["ReturnValue"] == 4096)
+            if ((UInt32)outParams["ReturnValue"] == Utility.JOBCREATED)
             {
                 if (JobCompleted(outParams, scope,swV))
                 {
@@ -80,7 +80,7 @@ namespace VPScmd
                     swV.Flush();
                 }
             }
-            else if ((UInt32)outParams["ReturnValue"] == 0)
+            else if ((UInt32)outParams["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 Console.WriteLine("添加ISO成功");
                 swV.WriteLine("添加ISO成功");

@@ -962,7 +962,7 @@ namespace VPScmd
                 "DestroyVirtualSystem", inParams, null);
 
             //outParams
-            if ((uint)outParams["ReturnValue"] == 4096)
+            if ((uint)outParams["ReturnValue"] == Utility.JOBCREATED)
             {
                 if (Utility.JobCompleted(outParams, scope))
                 {
@@ -976,7 +976,7 @@ namespace VPScmd
                 }
             }
 			//success
-            else if ((uint)outParams["ReturnValue"] == 0)
+            else if ((uint)outParams["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 Console.WriteLine(
                         "VPS '{0}' 已被成功删除", vm["ElementName"])
@@ -1042,11 +1042,11 @@ namespace VPScmd
                 
 				UInt32 outparams=(uint)outParamsAdd["ReturnValue"];
 				//success
-				if (outparams != 0)
+				if (outparams != Utility.JOBCOMPLETED)
 				{
 					Console.WriteLine("SHUTDOWN 停止VPS失败,返回值:"+outparams.ToString());
 				}
-				if (outparams == 0)
+				if (outparams == Utility.JOBCOMPLETED)
 				{
 					Console.WriteLine("SHUTDOWN 停止VPS成功");
 				}
@@ -1199,7 +1199,7 @@ namespace VPScmd
 				targetVssdObj.InvokeMethod("RequestStateChange", inParams, null);
 
 			//outParams
-			if ( (uint)outParams["ReturnValue"] == 4096 )
+			if ( (uint)outParams["ReturnValue"] == Utility.JOBCREATED )
 			{
 				if ( Utility.JobCompleted(outParams, scopeV) )
 				{
@@ -1215,7 +1215,7 @@ namespace VPScmd
 				}
 			}
 			//success
-			else if ( (uint)outParams["ReturnValue"] == 0 )
+			else if ( (uint)outParams["ReturnValue"] == Utility.JOBCOMPLETED )
 			{
 				Console.WriteLine("{0} 的状态更新成功.", vmName);
                 swV.WriteLine("{0} 的状态更新成功.", vmName);
@@ -1248,7 +1248,7 @@ namespace VPScmd
         ManagementBaseObject defineVirtualSystemResults = vsms.InvokeMethod
             ("DefineVirtualSystem", vsms.GetMethodParameters("DefineVirtualSystem"), null);
         uint returnValue = (uint)defineVirtualSystemResults["returnvalue"];
-        if (returnValue != 0)
+        if (returnValue != Utility.JOBCOMPLETED)
             throw new InvalidOperationException("DefineVirtualSystem failed");
         string newVMFullPath = (defineVirtualSystemResults["DefinedSystem"] as string);
         ManagementObject newVM = new ManagementObject(newVMFullPath);

@@ -41,7 +41,7 @@ namespace VPScmd
 
             ManagementBaseObject result = virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", inParams, null);
 
-            if ((UInt32)result["ReturnValue"] == 4096)
+            if ((UInt32)result["ReturnValue"] == Utility.JOBCREATED)
             {
                 if (true == Utility.JobCompleted(result, scope))
                 {
@@ -52,7 +52,7 @@ namespace VPScmd
                     Console.WriteLine("CPU修改失败");
                 }
             }
-            else if ((UInt32)result["ReturnValue"] == 0)
+            else if ((UInt32)result["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 Console.WriteLine("CPU修改成功");
             }

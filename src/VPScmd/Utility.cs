@@ -17,8 +17,8 @@ namespace VPScmd
         }
 
         // Return values of a Hyper-V method: a job was started, or the work is done.
-        public const UInt32 OJBCREATED = 4096;
-        public const UInt32 OJBCOMPLETED = 0;
+        public const UInt32 JOBCREATED = 4096;
+        public const UInt32 JOBCOMPLETED = 0;
 
         /// <summary>
         /// Returns the first instance of the service class in the scope, or null when there is none.

@@ -95,7 +95,7 @@ namespace VPScmd
             // 4096 means an asynchronous job was started, and NewResources is read only after it
             // completes. 0 means the work finished synchronously. Any other value is printed as an
             // error code.
-            if ((UInt32)result["ReturnValue"] == 4096)
+            if ((UInt32)result["ReturnValue"] == Utility.JOBCREATED)
             {
                 if (Utility.JobCompleted(result, scope))
                 {
@@ -112,7 +112,7 @@ namespace VPScmd
                 }
 
             }
-            else if ((UInt32)result["ReturnValue"] == 0)
+            else if ((UInt32)result["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 newResources = (string[])result["NewResources"];
 
@@ -184,7 +184,7 @@ namespace VPScmd
             inParams["ScopeofResidence"] = null;
             ManagementBaseObject result = virtualSwitchManagementService.InvokeMethod("CreateSwitchPort", inParams, null);
             // Only 0 counts as success and no job is awaited, so any other code returns null.
-            if ((UInt32)result["ReturnValue"] == 0)
+            if ((UInt32)result["ReturnValue"] == Utility.JOBCOMPLETED)
             {
                 createdPort = new ManagementObject(result["CreatedSwitchPort"].ToString());
                 System.Console.WriteLine("虚拟交换端口建立成功", inParams["Name"]);
@@ -403,7 +403,7 @@ namespace VPScmd
        ManagementBaseObject result = service.InvokeMethod("ExpandVirtualHardDisk", inParms, null);
 
        // The job path prints its result, and an error return prints the failure; 0 prints nothing.
-       if ((UInt32)result["ReturnValue"] == 4096)
+       if ((UInt32)result["ReturnValue"] == Utility.JOBCREATED)
        {
            /*
             *we have to wait until the expand is completed
@@ -421,7 +421,7 @@ namespace VPScmd
                
            }
        }
-       else if ((UInt32)result["ReturnValue"] != 0)
+       else if ((UInt32)result["ReturnValue"] != Utility.JOBCOMPLETED)
        {
            Console.WriteLine("扩展失败 {0}", inParms["Path"]);
        }
@@ -577,7 +577,7 @@ class ModMeM
         ManagementBaseObject result = virtualSystemService.InvokeMethod("ModifyVirtualSystemResources", inParams, null);
 
         //Success
-        if ((UInt32)result["ReturnValue"] == 4096)
+        if ((UInt32)result["ReturnValue"] == Utility.JOBCREATED)
         {
             //we have to wait until the job is completed
 
@@ -590,7 +590,7 @@ class ModMeM
                 Console.WriteLine("内存修改失败");
             }
         }
-        else if ((UInt32)result["ReturnValue"] == 0)
+        else if ((UInt32)result["ReturnValue"] == Utility.JOBCOMPLETED)
         {
             Console.WriteLine("内存修改成功");
         }
