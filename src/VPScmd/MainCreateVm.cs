@@ -341,27 +341,27 @@ namespace VPScmd
                             {
                                 //构造HttpWebRequest对象
 								string setto="http://" + args[6] + "/autorun/vpsana.asp?op=upload&id="+args[5];
-                                System.Net.HttpWebRequest webReuqest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(setto);
-                                webReuqest.Method = "POST";//传递参数的方式
-                                webReuqest.Timeout = 1200000;
-                                webReuqest.Accept = "*/*";
-                                webReuqest.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 6.0; WOW64; SLCC1; .NET CLR 2.0.50727; InfoPath.2; .NET CLR 3.5.30729; .NET CLR 3.0.30618)";
-                                webReuqest.Headers.Add("Accept-Language", "zh-cn");
-                                webReuqest.Headers.Add("UA-CPU", "x86");
-                                webReuqest.Headers.Add(System.Net.HttpRequestHeader.AcceptEncoding, "gzip,deflate");
-                                webReuqest.Headers.Add("FreeHostsyn", leeyin);
-                                webReuqest.KeepAlive = true;
-                                webReuqest.ContentType = "application/x-www-form-urlencoded";
+                                System.Net.HttpWebRequest webRequest = (System.Net.HttpWebRequest)System.Net.WebRequest.Create(setto);
+                                webRequest.Method = "POST";//传递参数的方式
+                                webRequest.Timeout = 1200000;
+                                webRequest.Accept = "*/*";
+                                webRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE 7.0; Windows NT 6.0; WOW64; SLCC1; .NET CLR 2.0.50727; InfoPath.2; .NET CLR 3.5.30729; .NET CLR 3.0.30618)";
+                                webRequest.Headers.Add("Accept-Language", "zh-cn");
+                                webRequest.Headers.Add("UA-CPU", "x86");
+                                webRequest.Headers.Add(System.Net.HttpRequestHeader.AcceptEncoding, "gzip,deflate");
+                                webRequest.Headers.Add("FreeHostsyn", leeyin);
+                                webRequest.KeepAlive = true;
+                                webRequest.ContentType = "application/x-www-form-urlencoded";
                                 Encoding encoding = Encoding.GetEncoding("gb2312");
                                 byte[] POST = encoding.GetBytes(stroutput);
-                                webReuqest.ContentLength = POST.Length;
-                                Stream newStream = webReuqest.GetRequestStream();
+                                webRequest.ContentLength = POST.Length;
+                                Stream newStream = webRequest.GetRequestStream();
                                 newStream.Write(POST, 0, POST.Length);
                                 newStream.Close();
-                                System.Net.HttpWebResponse webrsp = (System.Net.HttpWebResponse)webReuqest.GetResponse();
+                                System.Net.HttpWebResponse webrsp = (System.Net.HttpWebResponse)webRequest.GetResponse();
                                 Stream streamRes;
                                 Console.WriteLine(webrsp.ContentEncoding);
-                                streamRes = streamRes = webrsp.GetResponseStream();
+                                streamRes = webrsp.GetResponseStream();
                                 if (webrsp.ContentEncoding.ToLower().Contains("gzip"))
                                     streamRes = new System.IO.Compression.GZipStream(streamRes, System.IO.Compression.CompressionMode.Decompress);
                                 else if (webrsp.ContentEncoding.ToLower().Contains("deflate"))
@@ -557,13 +557,13 @@ namespace VPScmd
 					}	
 					try
 					{
-						String swn = args[1];
-						String swn2 = args[2];
-						DeleteSwitchPortClass vm2 = new DeleteSwitchPortClass();
+						String switchName = args[1];
+						String portName = args[2];
+						DeleteSwitchPortClass switchPorts = new DeleteSwitchPortClass();
 						
-						System.Management.ManagementObject my_switch2 = vm2.GetVirtualSwitch(swn);
-						System.Management.ManagementObject switch_port2 = vm2.GetVirtualSwitchPort(my_switch2, swn2);
-						vm2.DeleteSwitchPort(switch_port2);
+						System.Management.ManagementObject my_switch2 = switchPorts.GetVirtualSwitch(switchName);
+						System.Management.ManagementObject switch_port2 = switchPorts.GetVirtualSwitchPort(my_switch2, portName);
+						switchPorts.DeleteSwitchPort(switch_port2);
 						my_switch2.Dispose();
 						switch_port2.Dispose();
 					}
@@ -619,32 +619,32 @@ namespace VPScmd
 				if ( args[0] == "addsw" ){
 					try
 					{
-						String swn = args[1];
-						String swn2 = args[2];
-						String per2 = args[3];
-						String per3 = args[4];
-						String perE = null;
-						if ( per3.ToLower() == "emulated" )
+						String switchName = args[1];
+						String portName = args[2];
+						String vmName = args[3];
+						String portType = args[4];
+						String portClass = null;
+						if ( portType.ToLower() == "emulated" )
 						{
-							perE = "Msvm_EmulatedEthernetPort";
+							portClass = "Msvm_EmulatedEthernetPort";
 						}
-						else if ( per3.ToLower() == "synthetic" )
+						else if ( portType.ToLower() == "synthetic" )
 						{
-							perE = "Msvm_SyntheticEthernetPort";
+							portClass = "Msvm_SyntheticEthernetPort";
 						}
-						ConnectSwitchPortClass getyourfreepattern = new ConnectSwitchPortClass();
+						ConnectSwitchPortClass switchPorts = new ConnectSwitchPortClass();
 						
-						System.Management.ManagementObject my_switch = getyourfreepattern.GetVirtualSwitch(swn);
-						System.Management.ManagementObject switch_port = getyourfreepattern.GetVirtualSwitchPort(my_switch, swn2);
+						System.Management.ManagementObject my_switch = switchPorts.GetVirtualSwitch(switchName);
+						System.Management.ManagementObject switch_port = switchPorts.GetVirtualSwitchPort(my_switch, portName);
 						
-						System.Management.ManagementObject myn_port = getyourfreepattern.GetVMEthernetPort(per2, perE);
+						System.Management.ManagementObject ethernetPort = switchPorts.GetVMEthernetPort(vmName, portClass);
 						
-						System.Management.ManagementObject myn_port_lanendpoin = getyourfreepattern.GetVMLanEndPoint(myn_port);
-						getyourfreepattern.ConnectSwitchPort(switch_port, myn_port_lanendpoin);
+						System.Management.ManagementObject lanEndpoint = switchPorts.GetVMLanEndPoint(ethernetPort);
+						switchPorts.ConnectSwitchPort(switch_port, lanEndpoint);
 						my_switch.Dispose();
 						switch_port.Dispose();
-						myn_port.Dispose();
-						myn_port_lanendpoin.Dispose();
+						ethernetPort.Dispose();
+						lanEndpoint.Dispose();
 					}
 					catch (System.Exception e)
 					{
@@ -657,8 +657,8 @@ namespace VPScmd
 				//create
 				if ( args[0] == "create" )
 				{
-					MainCreateVm migor = new MainCreateVm();
-					migor.CreateVm(args[1], args[2]);
+					MainCreateVm vm = new MainCreateVm();
+					vm.CreateVm(args[1], args[2]);
 					return 0;
 				}
 				if ( args[0] == "showvhd" ){
@@ -676,9 +676,9 @@ namespace VPScmd
 				if ( args[0] == "makebig" ){
 					try
 					{
-						string lprt=args[1];
-						ulong lpss=ulong.Parse(args[2]);
-						new makebig().ExpandVirtualHardDisk(lprt,lpss);
+						string path=args[1];
+						ulong maxInternalSize=ulong.Parse(args[2]);
+						new makebig().ExpandVirtualHardDisk(path,maxInternalSize);
 					}
 					catch (System.Exception e)
 					{
@@ -793,12 +793,12 @@ namespace VPScmd
 					}
 					try
 					{
-						String swn = "x";
-                        String swn2=args[1];
-						DeleteSwitchPortClass vm = new DeleteSwitchPortClass();
-						System.Management.ManagementObject my_switch = vm.GetVirtualSwitch(swn);
-						System.Management.ManagementObject switch_port = vm.GetVirtualSwitchPort(my_switch, swn2);
-						vm.DeleteSwitchPort(switch_port);
+						String switchName = "x";
+                        String portName=args[1];
+						DeleteSwitchPortClass switchPorts = new DeleteSwitchPortClass();
+						System.Management.ManagementObject my_switch = switchPorts.GetVirtualSwitch(switchName);
+						System.Management.ManagementObject switch_port = switchPorts.GetVirtualSwitchPort(my_switch, portName);
+						switchPorts.DeleteSwitchPort(switch_port);
 						my_switch.Dispose();
 						switch_port.Dispose();
 						System.Console.WriteLine("虚拟交换端口同时被删除:" + args[2]);
@@ -937,15 +937,14 @@ namespace VPScmd
 		//delete vm
 	   private static void DestroyVirtualSystem(String vmName)
         {
-            //1
             System.Management.ManagementScope scope =
                 new System.Management.ManagementScope(@"root\virtualization");
 
-            //2 - get service object
+            // get service object
             System.Management.ManagementObject virtualSystemManagementService =
                 Utility.GetServiceObject(scope, "Msvm_VirtualSystemManagementService");
 
-            //3- get inparameter
+            // get inparameter
             System.Management.ManagementBaseObject inParams =
                 virtualSystemManagementService.GetMethodParameters(
                 "DestroyVirtualSystem");
@@ -954,9 +953,7 @@ namespace VPScmd
             System.Management.ManagementObject vm =
                 Utility.GetTargetComputer(vmName, scope);
 
-            //4
             inParams["ComputerSystem"] = vm.Path.Path;
-            //5
             System.Management.ManagementBaseObject outParams =
                 virtualSystemManagementService.InvokeMethod(
                 "DestroyVirtualSystem", inParams, null);
@@ -988,19 +985,17 @@ namespace VPScmd
                     outParams["ReturnValue"]);
             }
 
-            //6 release
+            // release
             inParams.Dispose();
             outParams.Dispose();
             vm.Dispose();
             virtualSystemManagementService.Dispose();
         }
 		
-		private static void VmShutdown(String vnmae,String opreason)
+		private static void VmShutdown(String vmName,String opreason)
 		{
 			try
 			{
-				System.Management.ConnectionOptions options =
-				  new System.Management.ConnectionOptions();
 				// WMI path for the root of virtualization namespace.
 				System.Management.ManagementScope scope =
 					  new System.Management.ManagementScope("\\\\localhost\\root\\virtualization");
@@ -1008,36 +1003,36 @@ namespace VPScmd
 
 				System.Management.ObjectQuery query =
 				 new System.Management.ObjectQuery(
-				  "SELECT * FROM Msvm_ComputerSystem WHERE ElementName = '"+vnmae.Replace("\\", "\\\\").Replace("'", "\\'")+"'");
+				  "SELECT * FROM Msvm_ComputerSystem WHERE ElementName = '"+vmName.Replace("\\", "\\\\").Replace("'", "\\'")+"'");
 				System.Management.ManagementObjectSearcher searcher =
 				  new System.Management.ManagementObjectSearcher(scope, query);
 				System.Collections.IEnumerator virtualSystem =
 				 searcher.Get().GetEnumerator();
 				virtualSystem.MoveNext();
-				System.Management.ManagementObject targetVssd =
+				System.Management.ManagementObject vm =
 				(System.Management.ManagementObject)virtualSystem.Current;
 
 				//查询关联关系
-				 System.Management.ManagementObjectCollection ieKvpech =
-				   targetVssd.GetRelated(
+				 System.Management.ManagementObjectCollection shutdownComponents =
+				   vm.GetRelated(
 				   "Msvm_ShutdownComponent");
 				//异常:注意该对象应是Msvm_ShutdownComponent下
-				System.Management.ManagementObjectCollection.ManagementObjectEnumerator ieKvpechEnumerator =
-				   ieKvpech.GetEnumerator();
-				ieKvpechEnumerator.MoveNext();
+				System.Management.ManagementObjectCollection.ManagementObjectEnumerator shutdownEnumerator =
+				   shutdownComponents.GetEnumerator();
+				shutdownEnumerator.MoveNext();
 
-				System.Management.ManagementObject kvpEchge =
-				(System.Management.ManagementObject)ieKvpechEnumerator.Current;
+				System.Management.ManagementObject shutdownComponent =
+				(System.Management.ManagementObject)shutdownEnumerator.Current;
 
 				System.Management.ManagementBaseObject inParamsAdd =
-				   kvpEchge.GetMethodParameters(
+				   shutdownComponent.GetMethodParameters(
 				"InitiateShutdown");
 
 				inParamsAdd["Force"] = true;
 				inParamsAdd["Reason"] = opreason;
 
 				System.Management.ManagementBaseObject outParamsAdd =
-				   kvpEchge.InvokeMethod(
+				   shutdownComponent.InvokeMethod(
 				"InitiateShutdown", inParamsAdd, null);
                 
 				UInt32 outparams=(uint)outParamsAdd["ReturnValue"];
