@@ -20,9 +20,9 @@ namespace VPScmd
         {
             // The per-server log lives under %windir%; collapsing doubled backslashes guards
             // against a windir value that already ends in one.
-            string strlogdir = Environment.GetEnvironmentVariable("windir") + "\\bravivel.com\\freehost\\log\\" + vpsname + ".txt";
-            strlogdir = strlogdir.Replace(@"\\", @"\");
-            fsV = new FileStream(strlogdir, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+            string strlogfile = Environment.GetEnvironmentVariable("windir") + "\\bravivel.com\\freehost\\log\\" + vpsname + ".txt";
+            strlogfile = strlogfile.Replace(@"\\", @"\");
+            fsV = new FileStream(strlogfile, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
             // The log is written in GB2312 so the Chinese status lines match what readers of this
             // file expect; opening with FileShare.ReadWrite lets other processes read it while the
             // run is still appending.
@@ -39,8 +39,7 @@ namespace VPScmd
             {
                 forliuye = true;
             }
-            string getvmlist = null;
-            getvmlist = new MainCreateVm().listVm(false);
+            string getvmlist = new MainCreateVm().listVm(false);
             getvmlist = getvmlist.ToLower();
             // Existence is checked by substring match on the lowercased listing text, so the name
             // must appear exactly as "名称: name 状态"; a match at index 0 is treated as absent.
@@ -170,16 +169,15 @@ namespace VPScmd
         /// </summary>
         public bool installSETPASS(string username, string vpsname, string oridir, string todir, string IP, string IPmask, string IPgateway, string IPdns1, string IPdns2, string installiso, string SizeVhd, bool gobau, string adminipass, string portstart, string portend, string IP2, string IPmask2, string IPgateway2, string IP2dns1, string IP2dns2)
         {
-            string strlogdir = Environment.GetEnvironmentVariable("windir") + "\\bravivel.com\\freehost\\log\\" + vpsname + ".txt";
-            strlogdir = strlogdir.Replace(@"\\", @"\");
-            fsV = new FileStream(strlogdir, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
+            string strlogfile = Environment.GetEnvironmentVariable("windir") + "\\bravivel.com\\freehost\\log\\" + vpsname + ".txt";
+            strlogfile = strlogfile.Replace(@"\\", @"\");
+            fsV = new FileStream(strlogfile, System.IO.FileMode.Append, System.IO.FileAccess.Write, System.IO.FileShare.ReadWrite);
             swV = new StreamWriter(fsV, System.Text.Encoding.GetEncoding("gb2312"));
             swV.WriteLine("<!--命令结果-->");
             swV.WriteLine("<!--安装操作系统-->");
             swV.WriteLine(DateTime.Now);
 
-            string getvmlist = null;
-            getvmlist = new MainCreateVm().listVm(false);
+            string getvmlist = new MainCreateVm().listVm(false);
             getvmlist = getvmlist.ToLower();
             if (getvmlist.IndexOf("名称: " + vpsname.ToLower() + " 状态") < 1)
             {
@@ -197,9 +195,6 @@ namespace VPScmd
                 swV.WriteLine("原来的VPS没有处于停止状态,现在强行停止V3...");
                 try
                 {
-                    // Initialize the director used by WMI queries
-                    ConnectionOptions conn = new ConnectionOptions();
-
                     // Get the HyperV Data Base
                     System.Management.ManagementScope scope = new ManagementScope(@"\\localhost\root\virtualization");
 
@@ -307,17 +302,14 @@ namespace VPScmd
         /// <returns></returns>
         public bool makeiso(string vpsname, string IP, string IPmask, string IPgateway, string IPdns1, string IPdns2, StreamWriter swV, string adminipass, string portstart, string portend, string IP2, string IP2mask, string IP2gateway, string IP2dns1, string IP2dns2)
         {
-                //文件名
                 string strlogdir = Environment.GetEnvironmentVariable("windir");
                 strlogdir += "\\bravivel.com\\freehost\\log";
-                string strlogfilename = strlogdir + "\\" + vpsname + ".txt";
-                strlogfilename = strlogfilename.Replace(@"\\", @"\");
                 //目录名
-                string strlogdir222 = strlogdir + "\\" + vpsname;
-                strlogdir222 = strlogdir222.Replace(@"\\", @"\");
+                string ipdir = strlogdir + "\\" + vpsname;
+                ipdir = ipdir.Replace(@"\\", @"\");
                 try
                 {
-                    DirectoryInfo dirs = new DirectoryInfo(strlogdir222);
+                    DirectoryInfo dirs = new DirectoryInfo(ipdir);
                     if (!dirs.Exists)
                     {
                         dirs.Create();
@@ -330,19 +322,19 @@ namespace VPScmd
                     swV.Flush();
                     return false;
                 }
-                string strlogfilename2 = strlogdir222 + "\\ip.txt";
-                strlogfilename2 = strlogfilename2.Replace(@"\\", @"\");
+                string iptxtfile = ipdir + "\\ip.txt";
+                iptxtfile = iptxtfile.Replace(@"\\", @"\");
 
                 //复制EXE
-                string strlogdir2 = Environment.GetEnvironmentVariable("windir");
-                strlogdir2 += "\\bravivel.com\\freehost\\vpsdll.exe";
-                strlogdir2 = strlogdir2.Replace(@"\\", @"\");
+                string vpsdllfile = Environment.GetEnvironmentVariable("windir");
+                vpsdllfile += "\\bravivel.com\\freehost\\vpsdll.exe";
+                vpsdllfile = vpsdllfile.Replace(@"\\", @"\");
                 // The helper executable is copied into the same folder so it ends up on the image
                 // beside ip.txt.
-                string strlogfilename443 = strlogfilename2.Replace(@"ip.txt", @"vps.exe");
+                string vpsexefile = iptxtfile.Replace(@"ip.txt", @"vps.exe");
                 try
                 {
-                    System.IO.File.Copy(strlogdir2, strlogfilename443, true);
+                    System.IO.File.Copy(vpsdllfile, vpsexefile, true);
                 }
                 catch
                 {
@@ -354,25 +346,24 @@ namespace VPScmd
 
                 // Stale ip.iso and ip.txt are deleted first so the image is never built from an
                 // older settings file.
-                string strlogfilename55 = strlogfilename2.Replace(@".txt", @".iso");
+                string isofile = iptxtfile.Replace(@".txt", @".iso");
                 try
                 {
-                    System.IO.File.Delete(strlogfilename55);
-                    System.IO.File.Delete(strlogfilename2);
+                    System.IO.File.Delete(isofile);
+                    System.IO.File.Delete(iptxtfile);
                 }
                 catch (Exception exception)
                 {
-                    Console.WriteLine("删除出错文件" + strlogfilename55 + exception.ToString());
-                    swV.WriteLine("删除出错文件" + strlogfilename55 + exception.ToString());
+                    Console.WriteLine("删除出错文件" + isofile + exception.ToString());
+                    swV.WriteLine("删除出错文件" + isofile + exception.ToString());
                     swV.Flush();
                 }
 
 
-                string txtiplists = strlogfilename2;
                 string isovalues = IP + "|" + IPmask + "|" + IPgateway + "|" + IPdns1 + "|" + IPdns2 + "|" + adminipass + "|" + portstart + "|" + portend + "|" + IP2 + "|" + IP2mask + "|" + IP2gateway + "|" + IP2dns1 + "|" + IP2dns2;
                 try
                 {
-                    FileStream fstxt = new FileStream(txtiplists, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
+                    FileStream fstxt = new FileStream(iptxtfile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
                     StreamWriter swtxt = new StreamWriter(fstxt, System.Text.Encoding.GetEncoding("gb2312"));
                     swtxt.Write(isovalues);
                     swtxt.Flush();
@@ -393,7 +384,7 @@ namespace VPScmd
                     p.StartInfo.FileName = "7i24iislog3.exe";
                     // Arguments are the source folder and the output image path, both quoted so
                     // paths with spaces stay whole.
-                    p.StartInfo.Arguments = "\"" + strlogdir222 + "\" \"" + strlogfilename55 + "\" -lFreeHostSystem3.8";
+                    p.StartInfo.Arguments = "\"" + ipdir + "\" \"" + isofile + "\" -lFreeHostSystem3.8";
                     p.Start();
                     Console.WriteLine("ISO OK");
                     swV.WriteLine("ISO OK");
@@ -411,7 +402,7 @@ namespace VPScmd
             //2010-7-29添加
             try
             {
-                new MainAddISO3().AddISO(vpsname, strlogfilename55, swV);
+                new MainAddISO3().AddISO(vpsname, isofile, swV);
                 // Gives the attach a second to settle before the caller starts the server.
                 System.Threading.Thread.Sleep(1000);
             }
@@ -430,17 +421,14 @@ namespace VPScmd
         /// </summary>
         public bool makeiso2(string vpsname, string IP, string IPmask, string IPgateway, string IPdns1, string IPdns2, StreamWriter swV, string adminipass, string portstart, string portend, string IP2, string IP2mask, string IP2gateway, string IP2dns1, string IP2dns2)
         {
-            //文件名
             string strlogdir = Environment.GetEnvironmentVariable("windir");
             strlogdir += "\\bravivel.com\\freehost\\log";
-            string strlogfilename = strlogdir + "\\" + vpsname + ".txt";
-            strlogfilename = strlogfilename.Replace(@"\\", @"\");
             //目录名
-            string strlogdir222 = strlogdir + "\\" + vpsname;
-            strlogdir222 = strlogdir222.Replace(@"\\", @"\");
+            string ipdir = strlogdir + "\\" + vpsname;
+            ipdir = ipdir.Replace(@"\\", @"\");
             try
             {
-                DirectoryInfo dirs = new DirectoryInfo(strlogdir222);
+                DirectoryInfo dirs = new DirectoryInfo(ipdir);
                 if (!dirs.Exists)
                 {
                     dirs.Create();
@@ -453,17 +441,17 @@ namespace VPScmd
                 swV.Flush();
                 return false;
             }
-            string strlogfilename2 = strlogdir222 + "\\ip.txt";
-            strlogfilename2 = strlogfilename2.Replace(@"\\", @"\");
+            string iptxtfile = ipdir + "\\ip.txt";
+            iptxtfile = iptxtfile.Replace(@"\\", @"\");
 
             //复制EXE
-            string strlogdir2 = Environment.GetEnvironmentVariable("windir");
-            strlogdir2 += "\\bravivel.com\\freehost\\vpsdll.exe";
-            strlogdir2 = strlogdir2.Replace(@"\\", @"\");
-            string strlogfilename443 = strlogfilename2.Replace(@"ip.txt", @"vps.exe");
+            string vpsdllfile = Environment.GetEnvironmentVariable("windir");
+            vpsdllfile += "\\bravivel.com\\freehost\\vpsdll.exe";
+            vpsdllfile = vpsdllfile.Replace(@"\\", @"\");
+            string vpsexefile = iptxtfile.Replace(@"ip.txt", @"vps.exe");
             try
             {
-                System.IO.File.Copy(strlogdir2, strlogfilename443, true);
+                System.IO.File.Copy(vpsdllfile, vpsexefile, true);
             }
             catch
             {
@@ -472,26 +460,25 @@ namespace VPScmd
                 swV.Flush();
             }
 
-            string strlogfilename55 = strlogfilename2.Replace(@".txt", @".iso");
+            string isofile = iptxtfile.Replace(@".txt", @".iso");
             try
             {
-                System.IO.File.Delete(strlogfilename55);
-                System.IO.File.Delete(strlogfilename2);
+                System.IO.File.Delete(isofile);
+                System.IO.File.Delete(iptxtfile);
             }
             catch (Exception exception)
             {
-                Console.WriteLine("删除出错文件" + strlogfilename55 + exception.ToString());
-                swV.WriteLine("删除出错文件" + strlogfilename55 + exception.ToString());
+                Console.WriteLine("删除出错文件" + isofile + exception.ToString());
+                swV.WriteLine("删除出错文件" + isofile + exception.ToString());
                 swV.Flush();
             }
 
 
-            string txtiplists = strlogfilename2;
             // The trailing "|1" adds a fourteenth field after the second DNS value.
             string isovalues = IP + "|" + IPmask + "|" + IPgateway + "|" + IPdns1 + "|" + IPdns2 + "|" + adminipass + "|" + portstart + "|" + portend + "|" + IP2 + "|" + IP2mask + "|" + IP2gateway + "|" + IP2dns1 + "|" + IP2dns2 + "|1";
             try
             {
-                FileStream fstxt = new FileStream(txtiplists, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
+                FileStream fstxt = new FileStream(iptxtfile, System.IO.FileMode.Create, System.IO.FileAccess.Write, System.IO.FileShare.None);
                 StreamWriter swtxt = new StreamWriter(fstxt, System.Text.Encoding.GetEncoding("gb2312"));
                 swtxt.Write(isovalues);
                 swtxt.Flush();
@@ -510,7 +497,7 @@ namespace VPScmd
             {
                 Process p = new Process();
                 p.StartInfo.FileName = "7i24iislog3.exe";
-                p.StartInfo.Arguments = "\"" + strlogdir222 + "\" \"" + strlogfilename55 + "\" -lFreeHostSystem3.8";
+                p.StartInfo.Arguments = "\"" + ipdir + "\" \"" + isofile + "\" -lFreeHostSystem3.8";
                 p.Start();
                 Console.WriteLine("ISO OK");
                 swV.WriteLine("ISO OK");
@@ -527,7 +514,7 @@ namespace VPScmd
             //2010-7-29添加
             try
             {
-                new MainAddISO3().AddISO(vpsname, strlogfilename55, swV);
+                new MainAddISO3().AddISO(vpsname, isofile, swV);
                 System.Threading.Thread.Sleep(1000);
             }
             catch (Exception exception)
