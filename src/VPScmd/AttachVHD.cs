@@ -101,21 +101,12 @@ namespace VPScmd
                 string parent = mo["parent"] as string;
                 if (parent != null && string.Equals(parent, controllerPath, StringComparison.OrdinalIgnoreCase))
                 {
-                    DumpMO("child", mo);
                     return mo;
                 }
             }
 
 
             throw new InvalidOperationException("Cant locate child drive for controller " + controllerPath);
-        }
-
-        private static void DumpMO(string message, ManagementObject mo, params object[] data)
-        {
-            PropertyDataCollection mname = mo.Properties;
-            foreach (PropertyData pd in mname)
-            {
-            }
         }
 
         private static string FixPath(string path)
@@ -181,7 +172,7 @@ namespace VPScmd
             ManagementObjectCollection collection = searcher.Get();
             // When there is not exactly one synthetic disk drive pool, the controller's settings
             // object stays the template and is changed below.
-            ManagementObject resourcePoolQuery = Controller;
+            ManagementObject diskDriveTemplate = Controller;
             if (collection.Count == 1)
             {
                 foreach (ManagementObject queryObj in collection)
@@ -199,7 +190,7 @@ namespace VPScmd
                             {
                                 // ValueRole 0 marks the default setting. break leaves only the
                                 // innermost loop, so the last default found is kept.
-                                resourcePoolQuery = new ManagementObject(relSDFound["PartComponent"].ToString());
+                                diskDriveTemplate = new ManagementObject(relSDFound["PartComponent"].ToString());
                                 break;
                             }
                         }
@@ -209,8 +200,8 @@ namespace VPScmd
 
             // Parent ties the new drive to controller 0, and Address picks its location on it.
             // Both must be set before GetText serializes the template.
-            resourcePoolQuery["Parent"] = Controller.Path.Path;
-            resourcePoolQuery["Address"] = 0;
+            diskDriveTemplate["Parent"] = Controller.Path.Path;
+            diskDriveTemplate["Address"] = 0;
 
 
             ManagementObject VM_ = GetVM(vmName);
@@ -218,7 +209,7 @@ namespace VPScmd
             ManagementBaseObject inParams =
                 VirtualSystemManagementService_.GetMethodParameters("AddVirtualSystemResources");
             inParams["TargetSystem"] = VM_;
-            string DiskDriveResourceText = resourcePoolQuery.GetText(TextFormat.WmiDtd20);
+            string DiskDriveResourceText = diskDriveTemplate.GetText(TextFormat.WmiDtd20);
             inParams["ResourceSettingData"] = new string[] { DiskDriveResourceText };
 
             ManagementBaseObject outParams =
@@ -246,7 +237,7 @@ namespace VPScmd
             collection = searcher2.Get();
             // When there is not exactly one virtual hard disk pool, the controller's settings
             // object is the template.
-            ManagementObject resourcePoolQuery2 = Controller;
+            ManagementObject diskTemplate = Controller;
             if (collection.Count == 1)
             {
                 foreach (ManagementObject queryObj in collection)
@@ -262,7 +253,7 @@ namespace VPScmd
                             // FIND THE DEFAULT RESOURCE ALLOCATION
                             if (Convert.ToInt16(relSDFound["ValueRole"]) == 0)
                             {
-                                resourcePoolQuery2 = new ManagementObject(relSDFound["PartComponent"].ToString());
+                                diskTemplate = new ManagementObject(relSDFound["PartComponent"].ToString());
                                 break;
                             }
                         }
@@ -272,8 +263,8 @@ namespace VPScmd
 
             // Parent points at the drive just created, and Connection holds the VHD file path. Set
             // both before GetText.
-            resourcePoolQuery2["Parent"] = newDisk.Path.Path;
-            resourcePoolQuery2["Connection"] = new string[] { vhdToMount };
+            diskTemplate["Parent"] = newDisk.Path.Path;
+            diskTemplate["Connection"] = new string[] { vhdToMount };
 
             // The VM and the service are looked up again. Each lookup throws unless exactly one
             // object matches.
@@ -283,7 +274,7 @@ namespace VPScmd
                 VirtualSystemManagementService_.GetMethodParameters("AddVirtualSystemResources");
             inParams["TargetSystem"] = VM_;
 
-            DiskDriveResourceText = resourcePoolQuery2.GetText(TextFormat.WmiDtd20);
+            DiskDriveResourceText = diskTemplate.GetText(TextFormat.WmiDtd20);
 
             inParams["ResourceSettingData"] = new string[] { DiskDriveResourceText };
             outParams =
@@ -347,7 +338,7 @@ namespace VPScmd
             "select * from Msvm_ResourcePool where ResourceSubType ='{0}'", "Microsoft Synthetic Disk Drive");
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query2));
             ManagementObjectCollection collection = searcher.Get();
-            ManagementObject resourcePoolQuery = Controller;
+            ManagementObject diskDriveTemplate = Controller;
             if (collection.Count == 1)
             {
                 foreach (ManagementObject queryObj in collection)
@@ -363,7 +354,7 @@ namespace VPScmd
                             // FIND THE DEFAULT RESOURCE ALLOCATION
                             if (Convert.ToInt16(relSDFound["ValueRole"]) == 0)
                             {
-                                resourcePoolQuery = new ManagementObject(relSDFound["PartComponent"].ToString());
+                                diskDriveTemplate = new ManagementObject(relSDFound["PartComponent"].ToString());
                                 break;
                             }
                         }
@@ -371,10 +362,10 @@ namespace VPScmd
                 }
             }
 
-            resourcePoolQuery["Parent"] = Controller.Path.Path;
+            diskDriveTemplate["Parent"] = Controller.Path.Path;
 
             // Location 1 on the same controller where AddmeVHD uses location 0.
-            resourcePoolQuery["Address"] = 1;
+            diskDriveTemplate["Address"] = 1;
 
 
             ManagementObject VM_ = GetVM(vmName);
@@ -382,7 +373,7 @@ namespace VPScmd
             ManagementBaseObject inParams =
                 VirtualSystemManagementService_.GetMethodParameters("AddVirtualSystemResources");
             inParams["TargetSystem"] = VM_;
-            string DiskDriveResourceText = resourcePoolQuery.GetText(TextFormat.WmiDtd20);
+            string DiskDriveResourceText = diskDriveTemplate.GetText(TextFormat.WmiDtd20);
             inParams["ResourceSettingData"] = new string[] { DiskDriveResourceText };
 
             ManagementBaseObject outParams =
@@ -407,7 +398,7 @@ namespace VPScmd
             "select * from Msvm_ResourcePool where ResourceSubType ='{0}'", "Microsoft Virtual Hard Disk");
             ManagementObjectSearcher searcher2 = new ManagementObjectSearcher(scope, new ObjectQuery(query3));
             collection = searcher2.Get();
-            ManagementObject resourcePoolQuery2 = Controller;
+            ManagementObject diskTemplate = Controller;
             if (collection.Count == 1)
             {
                 foreach (ManagementObject queryObj in collection)
@@ -423,7 +414,7 @@ namespace VPScmd
                             // FIND THE DEFAULT RESOURCE ALLOCATION
                             if (Convert.ToInt16(relSDFound["ValueRole"]) == 0)
                             {
-                                resourcePoolQuery2 = new ManagementObject(relSDFound["PartComponent"].ToString());
+                                diskTemplate = new ManagementObject(relSDFound["PartComponent"].ToString());
                                 break;
                             }
                         }
@@ -432,8 +423,8 @@ namespace VPScmd
             }
 
             // The disk hangs under the drive at location 1, with the VHD path as its connection.
-            resourcePoolQuery2["Parent"] = newDisk.Path.Path;
-            resourcePoolQuery2["Connection"] = new string[] { vhdToMount };
+            diskTemplate["Parent"] = newDisk.Path.Path;
+            diskTemplate["Connection"] = new string[] { vhdToMount };
 
             VM_ = GetVM(vmName);
             VirtualSystemManagementService_ = GetMsVM_virtualSystemManagementService();
@@ -441,7 +432,7 @@ namespace VPScmd
                 VirtualSystemManagementService_.GetMethodParameters("AddVirtualSystemResources");
             inParams["TargetSystem"] = VM_;
 
-            DiskDriveResourceText = resourcePoolQuery2.GetText(TextFormat.WmiDtd20);
+            DiskDriveResourceText = diskTemplate.GetText(TextFormat.WmiDtd20);
 
             inParams["ResourceSettingData"] = new string[] { DiskDriveResourceText };
             outParams =

@@ -38,14 +38,14 @@ namespace VPScmd
             // move to first element
             enumerator.MoveNext();
 
-            ManagementObject worldObj = enumerator.Current as ManagementObject;
+            ManagementObject wmiObject = enumerator.Current as ManagementObject;
 
-            if (worldObj == null)
+            if (wmiObject == null)
             {
                 throw new InvalidOperationException("Failure retrieving " + classname + " where " + where);
             }
 
-            return worldObj;
+            return wmiObject;
         }
         public ManagementObjectCollection GetWmiObjects(string classname, string where)
         {
@@ -108,20 +108,10 @@ namespace VPScmd
             Console.ForegroundColor = ConsoleColor.White;
             Console.WriteLine(message, data);
             Console.ResetColor();
-
-
-            PropertyDataCollection col = mo.Properties;
-            foreach (PropertyData val in col)
-            {
-            }
-
         }
         private static String FixPath(String path)
         {
             String result = path.Replace(@"\", @"\\").Replace("\"", "'");
-            Console.ForegroundColor = ConsoleColor.DarkYellow;
-            Console.ResetColor();
-
             return result;
         }
 
@@ -175,7 +165,7 @@ namespace VPScmd
 
             // This starts as the controller itself and is replaced only when exactly one DVD pool
             // exists and it defines a ValueRole 0 setting.
-            ManagementObject hddtemplate = controller;
+            ManagementObject dvdTemplate = controller;
             if (results2.Count == 1)
             {
                 foreach (ManagementObject resourcePool in results2)
@@ -192,7 +182,7 @@ namespace VPScmd
                             // replaces an earlier one.
                             if (Convert.ToInt16(setting["ValueRole"]) == 0)
                             {
-                                hddtemplate = new ManagementObject(setting["PartComponent"].ToString());
+                                dvdTemplate = new ManagementObject(setting["PartComponent"].ToString());
                                 break;
                             }
                         }
@@ -202,8 +192,8 @@ namespace VPScmd
 
             // The drive is attached under the controller's WMI path, at address 0 on that
             // controller.
-            hddtemplate["Parent"] = controller.Path.Path;
-            hddtemplate["Address"] = 0;
+            dvdTemplate["Parent"] = controller.Path.Path;
+            dvdTemplate["Address"] = 0;
             // Add the resource to the VM
 
             // Find the associated VM
@@ -219,7 +209,7 @@ namespace VPScmd
 
             // ResourceSettingData takes embedded instances as strings, so the template is
             // serialized as CIM-XML (DTD 2.0).
-            String val = hddtemplate.GetText(TextFormat.WmiDtd20);
+            String val = dvdTemplate.GetText(TextFormat.WmiDtd20);
             inParams["ResourceSettingData"] = new String[] { val };
 
             ManagementBaseObject outParams = service.InvokeMethod("AddVirtualSystemResources", inParams, null);

@@ -31,25 +31,22 @@ namespace VPScmd
         /// </summary>
         public void AddISO(string vpsname, string isopath,StreamWriter swV)
         {
-            string vmName = vpsname;
-            string isoToMount = isopath;
-
             //模板来自模板磁盘 Dvd
             ManagementObject newDvdTemplate = GetISOTemplate();
-            ManagementObject vm = GetVM(vmName);
+            ManagementObject vm = GetVM(vpsname);
             // Name holds the VM GUID. Its device instance IDs start with this GUID, so it scopes
             // the controller and drive queries.
             string theVmName = vm["name"] as string;
-            ManagementObject controllerZero = GetController(vm, "1");
+            ManagementObject controller = GetController(vm, "1");
             // The ISO disk is parented to the drive that sits on controller 1, not to the
             // controller itself.
-            ManagementObject controllerDvd = GetControllerChild(theVmName, controllerZero.Path.Path);
+            ManagementObject dvdDrive = GetControllerChild(theVmName, controller.Path.Path);
 
             ManagementScope scope = new ManagementScope(@"root\virtualization", null);
             // Parent and connection must be set before GetText below. The serialized text carries
             // only the values this object holds at that moment.
-            newDvdTemplate["parent"] = controllerDvd.Path.Path;
-            newDvdTemplate["connection"] = new string[] { isoToMount };
+            newDvdTemplate["parent"] = dvdDrive.Path.Path;
+            newDvdTemplate["connection"] = new string[] { isopath };
             ManagementObject virtualSystemService = GetMsVM_virtualSystemManagementService();
             //添加DVd
             ManagementBaseObject inParamsAdd =
@@ -57,7 +54,7 @@ namespace VPScmd
             inParamsAdd["TargetSystem"] = vm;
             // AddVirtualSystemResources takes the new settings as embedded-instance text, not as
             // an object reference.
-            string newResourceText = (newDvdTemplate).GetText(TextFormat.WmiDtd20);
+            string newResourceText = newDvdTemplate.GetText(TextFormat.WmiDtd20);
             inParamsAdd["ResourceSettingData"] = new string[] { newResourceText };
 
             ManagementBaseObject outParams = virtualSystemService.InvokeMethod("AddVirtualSystemResources", inParamsAdd, null);
@@ -103,7 +100,7 @@ namespace VPScmd
         public bool JobCompleted(
             ManagementBaseObject outParams, ManagementScope scope, StreamWriter swV)
         {
-            bool jobFailed = true;
+            bool completed = true;
             string jobpath = (string)outParams["Job"];
             ManagementObject job = new ManagementObject(scope, new ManagementPath(jobpath), null);
             job.Get();
@@ -134,9 +131,9 @@ namespace VPScmd
 
                 swV.WriteLine("Job错误说明: {0}", (string)job["ErrorDescription"]);
                 swV.Flush();
-                jobFailed = false;
+                completed = false;
             }
-            return jobFailed;
+            return completed;
         }
 
         private ManagementObject GetVM(string vmElementName)
@@ -224,7 +221,7 @@ namespace VPScmd
             ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, new ObjectQuery(query));
             ManagementObjectCollection collection = searcher.Get();
 
-            ManagementObject resourcePoolQuery = dvdTemplate;
+            ManagementObject isoTemplate = dvdTemplate;
             if (collection.Count == 1)
             {
                 foreach (ManagementObject queryObj in collection)
@@ -243,7 +240,7 @@ namespace VPScmd
                                 // ValueRole 0 marks the default setting, and PartComponent is its
                                 // path. break leaves only the innermost loop, so when several
                                 // capabilities define a default, the last one found is kept.
-                                resourcePoolQuery = new ManagementObject(relSDFound["PartComponent"].ToString());
+                                isoTemplate = new ManagementObject(relSDFound["PartComponent"].ToString());
                                 break;
                             }
                         }
@@ -251,7 +248,7 @@ namespace VPScmd
                 }
             }
 
-            return resourcePoolQuery;
+            return isoTemplate;
         }
 
 
