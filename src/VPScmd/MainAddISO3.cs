@@ -126,10 +126,10 @@ namespace VPScmd
                 UInt16 ErrorCode = (UInt16)job["ErrorCode"];
                 Console.WriteLine("Job出错代码:{0}", ErrorCode);
 
-                Console.WriteLine("Job错误说明: {0}", (string)job["ErrorDescription"]);
+                Console.WriteLine("Job错误说明: {0}", job["ErrorDescription"]);
                 swV.WriteLine("Job出错代码:{0}", ErrorCode);
 
-                swV.WriteLine("Job错误说明: {0}", (string)job["ErrorDescription"]);
+                swV.WriteLine("Job错误说明: {0}", job["ErrorDescription"]);
                 swV.Flush();
                 completed = false;
             }

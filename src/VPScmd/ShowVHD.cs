@@ -70,7 +70,7 @@ namespace VPScmd
                 }
                 else
                 {
-                    Console.WriteLine("GetVirtualHardDiskInfo failed. ReturnValue:{0}", (uint)outParams["ReturnValue"]);
+                    Console.WriteLine("GetVirtualHardDiskInfo failed. ReturnValue:{0}", outParams["ReturnValue"]);
                 }
             }
             else

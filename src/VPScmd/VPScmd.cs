@@ -29,7 +29,7 @@ namespace VPScmd
         public ManagementObject AddVirtualSystemReources(string vmName,string nicName,string address)
         {
             // Stays null unless the call returns 0, or returns 4096 and the job completes.
-            ManagementObject createdReource = null;
+            ManagementObject createdResource = null;
             ManagementObject vm = Utility.GetTargetComputer(vmName, scope);
             ManagementBaseObject inParams = virtualSystemService.GetMethodParameters("AddVirtualSystemResources");
      
@@ -102,7 +102,7 @@ namespace VPScmd
                     newResources = (string[])result["NewResources"];
 
                     // One resource was requested, so only the first returned path is kept.
-                    createdReource = new ManagementObject(newResources[0]);
+                    createdResource = new ManagementObject(newResources[0]);
                     System.Console.WriteLine("添加高性能网卡成功");
        
                 }
@@ -116,7 +116,7 @@ namespace VPScmd
             {
                 newResources = (string[])result["NewResources"];
 
-                createdReource = new ManagementObject(newResources[0]);
+                createdResource = new ManagementObject(newResources[0]);
                 System.Console.WriteLine("添加高性能网卡成功");
               
 
@@ -131,7 +131,7 @@ namespace VPScmd
             result.Dispose();
             vm.Dispose();
             newResourceData.Dispose();
-            return createdReource;
+            return createdResource;
 
 
         }
